@@ -46,6 +46,8 @@ public sealed partial class HexDiffView : UserControl
     public HexDiffView()
     {
         InitializeComponent();
+        // Canvas_Draw paints only the rows inside the viewport, so every scroll needs a redraw.
+        ScrollViewer.ViewChanged += (s, e) => Canvas.Invalidate();
     }
 
     public void SetModel(DiffModel? model)
