@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
     private string _filepathB = string.Empty;
     private byte[]? _dataA;
     private byte[]? _dataB;
-    private readonly DiffModel _model = new();
+    private DiffModel _model = new();
     private int _currentRow;
     private CancellationTokenSource? _cts;
 
@@ -115,9 +115,12 @@ public sealed partial class MainWindow : Window
         _cts = new CancellationTokenSource();
         var ct = _cts.Token;
 
-        // The model is cleared and detached from the view before the long work starts, so the view
-        // never renders a model that is halfway recomputed.
-        _model.Clear();
+        // Each run fills a model of its own, so an older run still computing on a background thread
+        // never writes into this one; the view is detached until the new model is complete, so it
+        // never renders a model that is halfway computed.
+        var model = new DiffModel();
+        _model = model;
+        _currentRow = 0;
         HexView.SetModel(null);
 
         SetLoadingState(true, "Loading files…");
@@ -135,7 +138,7 @@ public sealed partial class MainWindow : Window
             dataA = await Task.Run(() =>
             {
                 // Files over 256 MiB (268,435,456 bytes) yield null; the caller then hides the
-                // overlay and returns without a diff.
+                // overlay, names the file it could not load and returns without a diff.
                 if (FileLoader.GetFileSize(pathA) > 256 * 1024 * 1024) return null;
                 ct.ThrowIfCancellationRequested();
                 return FileLoader.LoadFile(pathA);
@@ -143,9 +146,14 @@ public sealed partial class MainWindow : Window
 
             // A cancelled run returns quietly here, because the newer run owns the overlay and the
             // model from now on.
-            if (ct.IsCancellationRequested || dataA == null)
+            if (ct.IsCancellationRequested) return;
+            // Null also means a missing or unreadable file; the old summary is cleared so it is not
+            // read as the result for these files.
+            if (dataA == null)
             {
                 SetLoadingState(false, "");
+                StatsLabel.Text = string.Empty;
+                SubtitleText.Text = $"Could not load file A: {pathA}";
                 return;
             }
 
@@ -158,9 +166,12 @@ public sealed partial class MainWindow : Window
                 return FileLoader.LoadFile(pathB);
             }, ct);
 
-            if (ct.IsCancellationRequested || dataB == null)
+            if (ct.IsCancellationRequested) return;
+            if (dataB == null)
             {
                 SetLoadingState(false, "");
+                StatsLabel.Text = string.Empty;
+                SubtitleText.Text = $"Could not load file B: {pathB}";
                 return;
             }
 
@@ -178,7 +189,8 @@ public sealed partial class MainWindow : Window
 
             // 16 is passed to the model along with the ops; the model works in rows, which the
             // next and previous diff navigation then step through.
-            await Task.Run(() => { _model.Compute(_dataA, _dataB, diffResult.Ops, 16, ct); }, ct);
+            await Task.Run(() => { model.Compute(_dataA, _dataB, diffResult.Ops, 16, ct); }, ct);
+            ct.ThrowIfCancellationRequested();
 
             // This is set after Compute, so the alignment flag survives whatever Compute does to
             // Stats.
@@ -193,11 +205,15 @@ public sealed partial class MainWindow : Window
                 SubtitleText.Text = LocSubtitleFilesTooDifferent;
         }
         catch (OperationCanceledException) { }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Any other failure only hides the overlay; the model stays cleared and detached from
-            // the view.
+            // A failure in a cancelled run is left alone, as the newer run owns the overlay. Any
+            // other failure hides the overlay and is shown in the subtitle; the model stays
+            // detached from the view.
+            if (ct.IsCancellationRequested) return;
             SetLoadingState(false);
+            StatsLabel.Text = string.Empty;
+            SubtitleText.Text = $"Comparison failed: {ex.Message}";
         }
     }
 
@@ -212,8 +228,8 @@ public sealed partial class MainWindow : Window
 
     private void NextDiff_Click(object sender, RoutedEventArgs e)
     {
-        // The search starts from the last row jumped to; a result below zero means there is no
-        // further difference, and the position stays put.
+        // The search starts from the last row jumped to in this comparison; a result below zero
+        // means there is no further difference, and the position stays put.
         int row = _model.FindNextDiff(_currentRow);
         if (row >= 0)
         {
