@@ -147,13 +147,10 @@ public sealed partial class MainWindow : Window
             // A cancelled run returns quietly here, because the newer run owns the overlay and the
             // model from now on.
             if (ct.IsCancellationRequested) return;
-            // Null also means a missing or unreadable file; the old summary is cleared so it is not
-            // read as the result for these files.
+            // Null also means a missing or unreadable file.
             if (dataA == null)
             {
-                SetLoadingState(false, "");
-                StatsLabel.Text = string.Empty;
-                SubtitleText.Text = $"Could not load file A: {pathA}";
+                ShowFailure($"Could not load file A: {pathA}");
                 return;
             }
 
@@ -169,9 +166,7 @@ public sealed partial class MainWindow : Window
             if (ct.IsCancellationRequested) return;
             if (dataB == null)
             {
-                SetLoadingState(false, "");
-                StatsLabel.Text = string.Empty;
-                SubtitleText.Text = $"Could not load file B: {pathB}";
+                ShowFailure($"Could not load file B: {pathB}");
                 return;
             }
 
@@ -211,10 +206,17 @@ public sealed partial class MainWindow : Window
             // other failure hides the overlay and is shown in the subtitle; the model stays
             // detached from the view.
             if (ct.IsCancellationRequested) return;
-            SetLoadingState(false);
-            StatsLabel.Text = string.Empty;
-            SubtitleText.Text = $"Comparison failed: {ex.Message}";
+            ShowFailure($"Comparison failed: {ex.Message}");
         }
+    }
+
+    // A failed run leaves the view without a model, so the old summary is cleared rather than read
+    // as the result for these files, and the subtitle says what failed.
+    private void ShowFailure(string message)
+    {
+        SetLoadingState(false);
+        StatsLabel.Text = string.Empty;
+        SubtitleText.Text = message;
     }
 
     private void SetLoadingState(bool loading, string message = "")
