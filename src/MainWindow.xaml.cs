@@ -139,7 +139,7 @@ public sealed partial class MainWindow : Window
             {
                 // Files over 256 MiB (268,435,456 bytes) yield null; the caller then hides the
                 // overlay, names the file it could not load and returns without a diff.
-                if (FileLoader.GetFileSize(pathA) > 256 * 1024 * 1024) return null;
+                if (FileLoader.GetFileSize(pathA) > FileLoader.FileSizeMax) return null;
                 ct.ThrowIfCancellationRequested();
                 return FileLoader.LoadFile(pathA);
             }, ct);
@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window
 
             dataB = await Task.Run(() =>
             {
-                if (FileLoader.GetFileSize(pathB) > 256 * 1024 * 1024) return null;
+                if (FileLoader.GetFileSize(pathB) > FileLoader.FileSizeMax) return null;
                 ct.ThrowIfCancellationRequested();
                 return FileLoader.LoadFile(pathB);
             }, ct);
@@ -175,9 +175,10 @@ public sealed partial class MainWindow : Window
 
             SetLoadingState(true, "Computing diff…");
 
-            // 2000 is handed to the engine as a limit; when the engine reports Completed false,
-            // the subtitle switches to the positional-comparison text below.
-            var diffResult = await Task.Run(() => DiffEngine.Compute(_dataA, _dataB, 2000, ct), ct);
+            // The engine's default edit limit is handed on; when the engine reports Completed
+            // false, the subtitle switches to the positional-comparison text below.
+            var diffResult = await Task.Run(() =>
+                DiffEngine.Compute(_dataA, _dataB, DiffEngine.DefaultMaxEditDistance, ct), ct);
             ct.ThrowIfCancellationRequested();
 
             SetLoadingState(true, "Building model…");

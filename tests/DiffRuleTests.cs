@@ -136,7 +136,8 @@ public class DiffRuleTests
         var a = new byte[] { 1, 2, 3 };
         var b = new byte[] { 3, 2, 1 };
 
-        Assert.ThrowsAny<OperationCanceledException>(() => DiffEngine.Compute(a, b, 2000, cts.Token));
+        Assert.ThrowsAny<OperationCanceledException>(() =>
+            DiffEngine.Compute(a, b, DiffEngine.DefaultMaxEditDistance, cts.Token));
         Assert.ThrowsAny<OperationCanceledException>(() => DiffEngine.Compute(a, b, 1, cts.Token));
         Assert.ThrowsAny<OperationCanceledException>(() =>
             new DiffModel().Compute(a, b, DiffEngine.Compute(a, b).Ops, 16, cts.Token));
