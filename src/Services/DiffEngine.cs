@@ -181,10 +181,10 @@ public static class DiffEngine
     {
         // Pairs only the overlapping prefix; the longer file's tail becomes pure deletes or
         // inserts.
-        int maxLen = Math.Min(a.Length, b.Length);
+        int minLen = Math.Min(a.Length, b.Length);
         var ops = new List<EditOp>(a.Length + b.Length);
 
-        for (int i = 0; i < maxLen; i++)
+        for (int i = 0; i < minLen; i++)
         {
             // Checks cancellation once every 4096 bytes to keep the loop cheap.
             if ((i & 0xFFF) == 0) ct.ThrowIfCancellationRequested();
@@ -199,9 +199,9 @@ public static class DiffEngine
             }
         }
 
-        for (int i = maxLen; i < a.Length; i++)
+        for (int i = minLen; i < a.Length; i++)
             ops.Add(EditOp.Delete);
-        for (int i = maxLen; i < b.Length; i++)
+        for (int i = minLen; i < b.Length; i++)
             ops.Add(EditOp.Insert);
 
         // Completed is false so callers can tell the result is not a minimal alignment.

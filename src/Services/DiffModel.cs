@@ -48,15 +48,15 @@ public sealed class DiffModel
             if (rowStarted && currentRow.ColumnCount > 0)
             {
                 var cur = currentRow.Status[currentRow.Status.Count - 1];
-                bool wasGap = cur == DiffStatus.Inserted;
+                bool wasIns = cur == DiffStatus.Inserted;
                 bool wasDel = cur == DiffStatus.Deleted;
-                bool isGap = op.Status == DiffStatus.Inserted;
+                bool isIns = op.Status == DiffStatus.Inserted;
                 bool isDel = op.Status == DiffStatus.Deleted;
 
                 // Breaks the row whenever the op moves between inserted, deleted and paired
                 // statuses, so one row never mixes one-sided bytes with paired ones; Match and
                 // Modified may share a row.
-                if (wasGap != isGap || wasDel != isDel)
+                if (wasIns != isIns || wasDel != isDel)
                 {
                     EmitRow(currentRow);
                     currentRow = new AlignedRow();
