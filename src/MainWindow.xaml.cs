@@ -337,7 +337,7 @@ public sealed partial class MainWindow : Window
     // About
     private async void About_Click(object sender, RoutedEventArgs e)
     {
-        var assembly = System.Reflection.Assembly.GetExecutingAssembly();
+        var assembly = Assembly.GetExecutingAssembly();
         var framework = System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription;
         string buildConfig = "Release";
         string builtAt = "Unknown";
@@ -357,9 +357,9 @@ public sealed partial class MainWindow : Window
         }
         catch { }
         // The metadata keys are matched by exact name; if a key is absent, "unknown" is shown.
-        var gitCommit = assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+        var gitCommit = assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(a => a.Key == "GitCommit")?.Value ?? "unknown";
-        var gitBranch = assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+        var gitBranch = assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(a => a.Key == "GitBranch")?.Value ?? "unknown";
         var debugInfo = $"Git: {gitCommit} ({gitBranch})\nRuntime: {framework}\nBuild config: {buildConfig}\nBuilt: {builtAt}";
 
